@@ -1,0 +1,180 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using Microsoft.Win32;
+using OpenCvSharp;
+using OpenCvSharp.WpfExtensions;
+using PhotoPrivacyBlur.Services;
+
+namespace PhotoPrivacyBlur
+{
+public partial class App : System.Windows.Application
+{
+    static System.Threading.Mutex? _mutex;
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        // The "Global\" prefix makes the mutex name machine-wide, so a second copy started from
+        // another user session also sees createdNew as false. The constructor takes ownership only
+        // when it creates the mutex.
+        _mutex = new System.Threading.Mutex(true, @"Global\PhotoPrivacyBlur_SingleInstance", out bool createdNew);
+        if (!createdNew)
+        {
+            System.Windows.MessageBox.Show("The application is already running.", "PhotoPrivacyBlur", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+            // The second copy never owned the mutex, so it only disposes it. Clearing the field
+            // keeps OnExit from calling ReleaseMutex on a handle this copy does not hold.
+            _mutex?.Dispose();
+            _mutex = null;
+            Shutdown();
+            return;
+        }
+        base.OnStartup(e);
+    }
+    protected override void OnExit(ExitEventArgs e)
+    {
+        // This runs only in the copy that created the mutex; the losing copy cleared the field
+        // before Shutdown.
+        _mutex?.ReleaseMutex();
+        _mutex?.Dispose();
+        base.OnExit(e);
+    }
+    public static MainWindow Shell => (MainWindow)System.Windows.Application.Current.MainWindow;
+}
+public partial class MainWindow : System.Windows.Window
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+        Loaded += (_, _) => Navigate(new PhotoPrivacyBlur.Views.WelcomeView());
+    }
+    public void Navigate(System.Windows.Controls.UserControl view)
+    {
+        Host.Content = view;
+        // Every view fades in over 220 ms, starting from fully transparent.
+        var fade = new DoubleAnimation(0, 1, System.TimeSpan.FromMilliseconds(220)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
+        view.BeginAnimation(OpacityProperty, fade);
+    }
+    void Minimize_Click(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
+    void Maximize_Click(object sender, RoutedEventArgs e) => WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
+    void Close_Click(object sender, RoutedEventArgs e) => Close();
+}
+}
+namespace PhotoPrivacyBlur.Views
+{
+    public partial class CameraView : System.Windows.Controls.UserControl
+    {
+        readonly PhotoPrivacyBlur.Services.CameraService _camera = new();
+        int _deviceIndex = 0;
+
+        public CameraView()
+        {
+            InitializeComponent();
+            // Frames arrive off the UI thread, so each update is marshalled through the Dispatcher
+            // before it touches Preview or HintText.
+            _camera.FrameReady += bs => Dispatcher.Invoke(() => { Preview.Source = bs; HintText.Visibility = Visibility.Collapsed; });
+            _camera.Failed += msg => Dispatcher.Invoke(() => HintText.Text = msg);
+            Loaded += (_, _) => _camera.Start(_deviceIndex);
+            // The camera is disposed when the view unloads, so each CameraView owns exactly one
+            // CameraService and cannot restart it after navigating away.
+            Unloaded += (_, _) => _camera.Dispose();
+        }
+
+        void Capture_Click(object sender, RoutedEventArgs e)
+        {
+            Mat? frame = _camera.Capture();
+            if (frame is null || frame.Empty())
+            {
+                HintText.Text = "No frame yet — give the camera a second.";
+                HintText.Visibility = Visibility.Visible;
+                return;
+            }
+            // The camera is stopped before navigating so the editor never competes with a live
+            // capture. On an empty or missing frame it keeps running and the user can try again.
+            _camera.Stop();
+            PhotoPrivacyBlur.Services.Session.SetWorkingImage(frame, "camera-photo.png");
+            App.Shell.Navigate(new EditorView());
+        }
+
+        void Switch_Click(object sender, RoutedEventArgs e)
+        {
+            // This only toggles between device 0 and device 1; a third camera is never reached.
+            _deviceIndex = _deviceIndex == 0 ? 1 : 0;
+            HintText.Text = "Switching camera…";
+            HintText.Visibility = Visibility.Visible;
+            _camera.SwitchTo(_deviceIndex);
+        }
+
+        void File_Click(object sender, RoutedEventArgs e)
+        {
+            var dlg = new OpenFileDialog { Title = "Choose a photo", Filter = "Images|*.jpg;*.jpeg;*.png;*.bmp;*.webp|All files|*.*" };
+            if (dlg.ShowDialog() != true)
+                return;
+            // The bytes are read first and then decoded with ImDecode, so the path never goes to
+            // OpenCV directly. An unreadable file gives an empty Mat and the view stays as it is.
+            Mat img = Cv2.ImDecode(System.IO.File.ReadAllBytes(dlg.FileName), ImreadModes.Color);
+            if (img.Empty())
+                return;
+            _camera.Stop();
+            PhotoPrivacyBlur.Services.Session.SetWorkingImage(img, System.IO.Path.GetFileName(dlg.FileName));
+            App.Shell.Navigate(new EditorView());
+        }
+
+        void Back_Click(object sender, RoutedEventArgs e)
+        {
+            _camera.Stop();
+            App.Shell.Navigate(new WelcomeView());
+        }
+    }
+}
+namespace PhotoPrivacyBlur.Views
+{
+    public partial class DoneView : System.Windows.Controls.UserControl
+    {
+        public DoneView()
+        {
+            InitializeComponent();
+            BeforeImg.Source = PhotoPrivacyBlur.Services.Session.BeforePreview;
+            AfterImg.Source = PhotoPrivacyBlur.Services.Session.AfterPreview;
+            // Navigation is deferred to Loaded because Shell.Navigate replaces Host.Content, and
+            // this view is not hosted yet while its constructor runs.
+            if (PhotoPrivacyBlur.Services.Session.BeforePreview is null || PhotoPrivacyBlur.Services.Session.AfterPreview is null)
+                Loaded += (_, _) => App.Shell.Navigate(new WelcomeView());
+        }
+
+        void Save_Click(object sender, RoutedEventArgs e)
+        {
+            if (PhotoPrivacyBlur.Services.Session.SealedImage is null) return;
+            string baseName = Path.GetFileNameWithoutExtension(PhotoPrivacyBlur.Services.Session.SourceName);
+            // The extension the user picks in the dialog decides the format ImWrite encodes.
+            var dlg = new SaveFileDialog { Title = "Save your protected photo", FileName = baseName + "-protected.png", Filter = "PNG image|*.png|JPEG image|*.jpg" };
+            if (dlg.ShowDialog() != true) return;
+            try
+            {
+                bool ok = Cv2.ImWrite(dlg.FileName, PhotoPrivacyBlur.Services.Session.SealedImage);
+                BadgeText.Text = ok
+                    ? "✅  Saved! The detail under the blur is gone for good."
+                    : "Hmm, that didn't save. Try a different folder or name.";
+            }
+            catch (System.Exception ex) { BadgeText.Text = "Couldn't save: " + ex.Message; }
+        }
+
+        void Copy_Click(object sender, RoutedEventArgs e)
+        {
+            if (PhotoPrivacyBlur.Services.Session.AfterPreview is null) return;
+            try
+            {
+                // The clipboard receives AfterPreview, not SealedImage.
+                System.Windows.Clipboard.SetImage(PhotoPrivacyBlur.Services.Session.AfterPreview);
+                BadgeText.Text = "📋  Copied the protected photo to your clipboard.";
+            }
+            catch (System.Exception ex) { BadgeText.Text = "Couldn't copy: " + ex.Message; }
+        }
+
+        void Again_Click(object sender, RoutedEventArgs e)
+        {
+            PhotoPrivacyBlur.Services.Session.Reset();
+            App.Shell.Navigate(new WelcomeView());
+        }
+    }
+}
