@@ -1,6 +1,8 @@
 using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Microsoft.Win32;
@@ -73,7 +75,7 @@ namespace PhotoPrivacyBlur.Views
             // Frames arrive off the UI thread, so each update is marshalled through the Dispatcher
             // before it touches Preview or HintText.
             _camera.FrameReady += bs => Dispatcher.Invoke(() => { Preview.Source = bs; HintText.Visibility = Visibility.Collapsed; });
-            _camera.Failed += msg => Dispatcher.Invoke(() => HintText.Text = msg);
+            _camera.Failed += msg => Dispatcher.Invoke(() => { HintText.Text = msg; HintText.Visibility = Visibility.Visible; });
             Loaded += (_, _) => _camera.Start(_deviceIndex);
             // The camera is disposed when the view unloads, so each CameraView owns exactly one
             // CameraService and cannot restart it after navigating away.
@@ -176,5 +178,75 @@ namespace PhotoPrivacyBlur.Views
             PhotoPrivacyBlur.Services.Session.Reset();
             App.Shell.Navigate(new WelcomeView());
         }
+    }
+}
+namespace PhotoPrivacyBlur.Views
+{
+    public partial class WelcomeView : System.Windows.Controls.UserControl
+    {
+        public WelcomeView()
+        {
+            InitializeComponent();
+        }
+
+        void Start_Click(object sender, RoutedEventArgs e) => App.Shell.Navigate(new CameraView());
+    }
+}
+namespace PhotoPrivacyBlur.Views
+{
+    public partial class EditorView : System.Windows.Controls.UserControl
+    {
+        System.Windows.Point _dragStart;
+        System.Windows.Shapes.Rectangle? _dragging;
+
+        public EditorView()
+        {
+            InitializeComponent();
+            // The preview is 96 dpi, so with Stretch="None" inside the Viewbox a canvas unit is a photo pixel.
+            Photo.Source = PhotoPrivacyBlur.Services.Session.BeforePreview;
+        }
+
+        void Boxes_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            _dragStart = e.GetPosition(Boxes);
+            _dragging = new System.Windows.Shapes.Rectangle { Width = 0, Height = 0, Fill = new SolidColorBrush(Color.FromArgb(110, 255, 40, 40)) };
+            Canvas.SetLeft(_dragging, _dragStart.X);
+            Canvas.SetTop(_dragging, _dragStart.Y);
+            Boxes.Children.Add(_dragging);
+            Boxes.CaptureMouse();
+        }
+
+        void Boxes_MouseMove(object sender, MouseEventArgs e)
+        {
+            if (_dragging is null) return;
+            System.Windows.Point p = e.GetPosition(Boxes);
+            Canvas.SetLeft(_dragging, System.Math.Min(p.X, _dragStart.X));
+            Canvas.SetTop(_dragging, System.Math.Min(p.Y, _dragStart.Y));
+            _dragging.Width = System.Math.Abs(p.X - _dragStart.X);
+            _dragging.Height = System.Math.Abs(p.Y - _dragStart.Y);
+        }
+
+        void Boxes_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            _dragging = null;
+            Boxes.ReleaseMouseCapture();
+        }
+
+        void Finish_Click(object sender, RoutedEventArgs e)
+        {
+            var areas = Boxes.Children.OfType<System.Windows.Shapes.Rectangle>()
+                .Select(r => new OpenCvSharp.Rect((int)Canvas.GetLeft(r), (int)Canvas.GetTop(r), (int)r.Width, (int)r.Height))
+                .Where(a => a.Width > 0 && a.Height > 0)
+                .ToList();
+            if (areas.Count == 0)
+            {
+                HintText.Text = "Drag a box over something to hide first.";
+                return;
+            }
+            PhotoPrivacyBlur.Services.Session.Seal(areas);
+            App.Shell.Navigate(new DoneView());
+        }
+
+        void Back_Click(object sender, RoutedEventArgs e) => App.Shell.Navigate(new CameraView());
     }
 }
