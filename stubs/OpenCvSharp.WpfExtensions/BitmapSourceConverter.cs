@@ -17,7 +17,7 @@ namespace OpenCvSharp.WpfExtensions
                 4 => PixelFormats.Bgra32,
                 _ => throw new ArgumentException("Only 1, 3 or 4 channel 8-bit images can be shown.", nameof(src)),
             };
-            // BitmapSource.Create reads rows at one stride, so a Mat with gaps between its rows is copied first.
+            // A Mat that is part of a larger one ends before stride × height bytes, so it is copied first.
             Mat pixels = src.IsContinuous() ? src : src.Clone();
             try
             {
