@@ -113,8 +113,10 @@ namespace PhotoPrivacyBlur.Views
             if (dlg.ShowDialog() != true)
                 return;
             // The bytes are read first and then decoded with ImDecode, so the path never goes to
-            // OpenCV directly. An unreadable file gives an empty Mat and the view stays as it is.
-            Mat img = Cv2.ImDecode(System.IO.File.ReadAllBytes(dlg.FileName), ImreadModes.Color);
+            // OpenCV directly. A file that can't be read or decoded leaves the view as it is.
+            Mat img;
+            try { img = Cv2.ImDecode(System.IO.File.ReadAllBytes(dlg.FileName), ImreadModes.Color); }
+            catch (System.Exception) { return; }
             if (img.Empty())
                 return;
             _camera.Stop();
