@@ -50,7 +50,7 @@ public partial class MainWindow : System.Windows.Window
         InitializeComponent();
         Loaded += (_, _) => Navigate(new PhotoPrivacyBlur.Views.WelcomeView());
     }
-    public void Navigate(UserControl view)
+    public void Navigate(System.Windows.Controls.UserControl view)
     {
         Host.Content = view;
         // Every view fades in over 220 ms, starting from fully transparent.
@@ -64,9 +64,9 @@ public partial class MainWindow : System.Windows.Window
 }
 namespace PhotoPrivacyBlur.Views
 {
-    public partial class CameraView : UserControl
+    public partial class CameraView : System.Windows.Controls.UserControl
     {
-        readonly CameraService _camera = new();
+        readonly PhotoPrivacyBlur.Services.CameraService _camera = new();
         int _deviceIndex = 0;
 
         public CameraView()
@@ -94,7 +94,7 @@ namespace PhotoPrivacyBlur.Views
             // The camera is stopped before navigating so the editor never competes with a live
             // capture. On an empty or missing frame it keeps running and the user can try again.
             _camera.Stop();
-            Session.SetWorkingImage(frame, "camera-photo.png");
+            PhotoPrivacyBlur.Services.Session.SetWorkingImage(frame, "camera-photo.png");
             App.Shell.Navigate(new EditorView());
         }
 
@@ -115,12 +115,12 @@ namespace PhotoPrivacyBlur.Views
             // The bytes are read first and then decoded with ImDecode, so the path never goes to
             // OpenCV directly. A file that can't be read or decoded leaves the view as it is.
             Mat img;
-            try { img = Cv2.ImDecode(File.ReadAllBytes(dlg.FileName), ImreadModes.Color); }
+            try { img = Cv2.ImDecode(System.IO.File.ReadAllBytes(dlg.FileName), ImreadModes.Color); }
             catch (System.Exception) { return; }
             if (img.Empty())
                 return;
             _camera.Stop();
-            Session.SetWorkingImage(img, Path.GetFileName(dlg.FileName));
+            PhotoPrivacyBlur.Services.Session.SetWorkingImage(img, System.IO.Path.GetFileName(dlg.FileName));
             App.Shell.Navigate(new EditorView());
         }
 
@@ -133,29 +133,29 @@ namespace PhotoPrivacyBlur.Views
 }
 namespace PhotoPrivacyBlur.Views
 {
-    public partial class DoneView : UserControl
+    public partial class DoneView : System.Windows.Controls.UserControl
     {
         public DoneView()
         {
             InitializeComponent();
-            BeforeImg.Source = Session.BeforePreview;
-            AfterImg.Source = Session.AfterPreview;
+            BeforeImg.Source = PhotoPrivacyBlur.Services.Session.BeforePreview;
+            AfterImg.Source = PhotoPrivacyBlur.Services.Session.AfterPreview;
             // Navigation is deferred to Loaded because Shell.Navigate replaces Host.Content, and
             // this view is not hosted yet while its constructor runs.
-            if (Session.BeforePreview is null || Session.AfterPreview is null)
+            if (PhotoPrivacyBlur.Services.Session.BeforePreview is null || PhotoPrivacyBlur.Services.Session.AfterPreview is null)
                 Loaded += (_, _) => App.Shell.Navigate(new WelcomeView());
         }
 
         void Save_Click(object sender, RoutedEventArgs e)
         {
-            if (Session.SealedImage is null) return;
-            string baseName = Path.GetFileNameWithoutExtension(Session.SourceName);
+            if (PhotoPrivacyBlur.Services.Session.SealedImage is null) return;
+            string baseName = Path.GetFileNameWithoutExtension(PhotoPrivacyBlur.Services.Session.SourceName);
             // The extension the user picks in the dialog decides the format ImWrite encodes.
             var dlg = new SaveFileDialog { Title = "Save your protected photo", FileName = baseName + "-protected.png", Filter = "PNG image|*.png|JPEG image|*.jpg" };
             if (dlg.ShowDialog() != true) return;
             try
             {
-                bool ok = Cv2.ImWrite(dlg.FileName, Session.SealedImage);
+                bool ok = Cv2.ImWrite(dlg.FileName, PhotoPrivacyBlur.Services.Session.SealedImage);
                 BadgeText.Text = ok
                     ? "✅  Saved! The detail under the blur is gone for good."
                     : "Hmm, that didn't save. Try a different folder or name.";
@@ -165,11 +165,11 @@ namespace PhotoPrivacyBlur.Views
 
         void Copy_Click(object sender, RoutedEventArgs e)
         {
-            if (Session.AfterPreview is null) return;
+            if (PhotoPrivacyBlur.Services.Session.AfterPreview is null) return;
             try
             {
                 // The clipboard receives AfterPreview, not SealedImage.
-                System.Windows.Clipboard.SetImage(Session.AfterPreview);
+                System.Windows.Clipboard.SetImage(PhotoPrivacyBlur.Services.Session.AfterPreview);
                 BadgeText.Text = "📋  Copied the protected photo to your clipboard.";
             }
             catch (System.Exception ex) { BadgeText.Text = "Couldn't copy: " + ex.Message; }
@@ -177,14 +177,14 @@ namespace PhotoPrivacyBlur.Views
 
         void Again_Click(object sender, RoutedEventArgs e)
         {
-            Session.Reset();
+            PhotoPrivacyBlur.Services.Session.Reset();
             App.Shell.Navigate(new WelcomeView());
         }
     }
 }
 namespace PhotoPrivacyBlur.Views
 {
-    public partial class WelcomeView : UserControl
+    public partial class WelcomeView : System.Windows.Controls.UserControl
     {
         public WelcomeView()
         {
@@ -196,7 +196,7 @@ namespace PhotoPrivacyBlur.Views
 }
 namespace PhotoPrivacyBlur.Views
 {
-    public partial class EditorView : UserControl
+    public partial class EditorView : System.Windows.Controls.UserControl
     {
         System.Windows.Point _dragStart;
         System.Windows.Shapes.Rectangle? _dragging;
@@ -205,7 +205,7 @@ namespace PhotoPrivacyBlur.Views
         {
             InitializeComponent();
             // The preview is 96 dpi, so with Stretch="None" inside the Viewbox a canvas unit is a photo pixel.
-            Photo.Source = Session.BeforePreview;
+            Photo.Source = PhotoPrivacyBlur.Services.Session.BeforePreview;
         }
 
         void Boxes_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -245,7 +245,7 @@ namespace PhotoPrivacyBlur.Views
                 HintText.Text = "Drag a box over something to hide first.";
                 return;
             }
-            Session.Seal(areas);
+            PhotoPrivacyBlur.Services.Session.Seal(areas);
             App.Shell.Navigate(new DoneView());
         }
 
